@@ -1,0 +1,24 @@
+namespace Core.Domain;
+
+/// <summary>
+/// Unknown covers volumes whose state the provider could not read.
+/// </summary>
+public enum RaidVolumeState
+{
+    Normal,
+    Degraded,
+    Rebuilding,
+    Failed,
+    Unknown
+}
+
+public enum RaidProviderType
+{
+    IntelRst,
+    IntelRstCsmi,
+    IntelRstEventLog,
+    DellPerc,
+    HpeSmartArray,
+    LsiMegaRaid,
+    WindowsStorageSpaces
+}
