@@ -17,32 +17,19 @@ public interface ILocalStore
     void WriteNotifyResult(NotifyResult result);
 
     /// <summary>
-    /// Default returns null, meaning no backup time known, unless an implementation overrides it.
+    /// Null when no backup time is known for the job.
     /// </summary>
-    DateTime? GetLastBackupTime(string jobName) => null;
+    DateTime? GetLastBackupTime(string jobName);
 
     /// <summary>
-    /// Default returns null, which also makes the batch lookup below return an empty map.
+    /// Null when no state was ever recorded for the path.
     /// </summary>
-    FileSyncState? GetFileSyncState(string relativePath) => null;
+    FileSyncState? GetFileSyncState(string relativePath);
 
     /// <summary>
-    /// Default gathers states one path at a time; paths with no stored state are left out of the
-    /// map, so missing keys mean never recorded.
+    /// Paths with no stored state are left out of the map, so missing keys mean never recorded.
     /// </summary>
-    IReadOnlyDictionary<string, FileSyncState> GetFileSyncStates(IReadOnlyCollection<string> relativePaths)
-    {
-        // Ordinal comparison keeps keys case-sensitive, so paths differing only in case stay
-        // separate entries.
-        var result = new Dictionary<string, FileSyncState>(StringComparer.Ordinal);
-        foreach (var relativePath in relativePaths)
-        {
-            var state = GetFileSyncState(relativePath);
-            if (state is not null)
-                result[relativePath] = state;
-        }
-        return result;
-    }
+    IReadOnlyDictionary<string, FileSyncState> GetFileSyncStates(IReadOnlyCollection<string> relativePaths);
 
     void UpsertFileSyncState(FileSyncState state);
 

@@ -70,11 +70,11 @@ public sealed class BackupManager : IBackupManager
             _store.WriteBackupRecord(new BackupRecord(
                 Id: Guid.NewGuid().ToString("N"),
                 JobName: job.Name,
-                BackupFileName: backupFileName,
+                FileName: backupFileName,
                 FileSize: fileLength,
-                DurationMs: stopwatch.ElapsedMilliseconds,
+                ElapsedMs: stopwatch.ElapsedMilliseconds,
                 Result: TaskResult.Success,
-                OccurredAt: _clock()));
+                CreatedAt: _clock()));
 
             return new BackupResult(
                 TaskResult.Success,
@@ -93,11 +93,11 @@ public sealed class BackupManager : IBackupManager
             _store.WriteBackupRecord(new BackupRecord(
                 Id: Guid.NewGuid().ToString("N"),
                 JobName: job.Name,
-                BackupFileName: backupFileName,
+                FileName: backupFileName,
                 FileSize: 0,
-                DurationMs: stopwatch.ElapsedMilliseconds,
+                ElapsedMs: stopwatch.ElapsedMilliseconds,
                 Result: TaskResult.Failure,
-                OccurredAt: _clock()));
+                CreatedAt: _clock()));
 
             // FR-15：备份失败告警入队
             _store.WriteEvent(BuildBackupAlert(job.Name, reason, _clock()));
@@ -150,9 +150,9 @@ public sealed class BackupManager : IBackupManager
 
         return new MonitoringEvent(
             Id: Guid.NewGuid().ToString("N"),
-            Type: MonitoringEventType.BackupAlert,
-            JobName: jobName,
-            OccuredAt: occurredAt,
+            EventType: MonitoringEventType.BackupAlert,
+            Source: jobName,
+            OccurredAt: occurredAt,
             PayloadJson: payload,
             DedupKey: $"{MonitoringEventType.BackupAlert}|{jobName}");
     }

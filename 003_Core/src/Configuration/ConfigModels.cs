@@ -1,3 +1,5 @@
+using Core.Domain;
+
 namespace Core.Configuration;
 
 public sealed record AuthConfig(string PasswordHash, int MaxAttempts);
@@ -49,3 +51,33 @@ public sealed record BaiduPanConfig(
     string AppKey,
     string SecretKey
 );
+
+/// <summary>
+/// An empty WebhookUrl turns DingTalk alerts off; repeats of one event inside
+/// SuppressWindowSeconds are held back.
+/// </summary>
+public sealed record DingTalkConfig(
+    string WebhookUrl,
+    string Secret,
+    int MaxRetries,
+    int SuppressWindowSeconds
+);
+
+public sealed record RetentionConfig(
+    int LocalBackupRetentionDays,
+    int LogRetentionDays,
+    bool DeleteLocalAfterUpload
+);
+
+/// <summary>
+/// ToolPath is empty or null when the vendor tool is located automatically.
+/// </summary>
+public sealed record RaidMonitorConfig(
+    bool Enabled,
+    RaidProviderType Provider,
+    string? ToolPath,
+    int PollingIntervalSeconds
+)
+{
+    public static RaidMonitorConfig CreateDisabled() => new(false, RaidProviderType.IntelRstNative, null, 6 * 3600);
+}

@@ -3,11 +3,13 @@ namespace Core.Domain;
 public enum TaskResult { Success, Failure }
 
 /// <summary>
-/// LastBackupAt is nullable so a failed job can be recorded without a completion time.
+/// One BACKUP_RECORD row; a failed job is recorded with FileSize 0.
 /// </summary>
 public sealed record BackupRecord(
+    string Id,
     string JobName,
-    DateTime? LastBackupAt,
+    string? FileName,
+    long FileSize,
+    long ElapsedMs,
     TaskResult Result,
-    string? ArchivePath,
-    string? ErrorMessage);
+    DateTime CreatedAt);

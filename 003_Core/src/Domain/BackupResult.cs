@@ -1,10 +1,11 @@
 namespace Core.Domain;
 
 /// <summary>
-/// ExitCode is nullable for failures that occur before any process reports a code.
+/// BackupFilePath is null and FailureReason set when the backup failed.
 /// </summary>
 public sealed record BackupResult(
-    bool Success,
-    string? ArchivePath,
-    string? ErrorMessage,
-    int? ExitCode);
+    TaskResult Result,
+    string? BackupFilePath,
+    long FileSize,
+    long ElapsedMs,
+    string? FailureReason);

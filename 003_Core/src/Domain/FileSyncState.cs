@@ -1,14 +1,13 @@
 namespace Core.Domain;
 
 /// <summary>
-/// RetryCount and LastError describe the latest attempt; LastSuccessUtc stays null until the file
-/// first syncs.
+/// Status and FailureReason describe the latest attempt; Size and LastWriteUtc are the source
+/// file's values when it was recorded, which the engine compares to skip unchanged files.
 /// </summary>
 public sealed record FileSyncState(
     string RelativePath,
+    long Size,
+    DateTime LastWriteUtc,
     SyncStatus Status,
-    DateTime? LastAttemptUtc,
-    DateTime? LastSuccessUtc,
-    string? Sha256,
-    int RetryCount,
-    string? LastError);
+    DateTime? LastAttemptAt,
+    string? FailureReason);

@@ -4,8 +4,9 @@ namespace Core.Domain;
 /// Attempts counts every send try, including the final one.
 /// </summary>
 public sealed record NotifyResult(
-    Guid EventId,
-    bool Success,
-    string? ResponseCode,
-    string? ErrorMessage,
-    int Attempts);
+    string Id,
+    string EventId,
+    DateTime SentAt,
+    TaskResult Result,
+    int Attempts,
+    string? FailureReason);

@@ -14,9 +14,9 @@ public enum RaidVolumeState
 
 public enum RaidProviderType
 {
-    IntelRst,
-    IntelRstCsmi,
-    IntelRstEventLog,
+    IntelVroc,
+    IntelRstNative,
+    IntelRstEvents,
     DellPerc,
     HpeSmartArray,
     LsiMegaRaid,

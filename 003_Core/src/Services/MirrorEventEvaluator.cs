@@ -17,7 +17,7 @@ public sealed class MirrorEventEvaluator : IMirrorEventEvaluator
     private const string KeyDatabaseName = "DatabaseName";
     private const string KeyMirrorState = "MirrorState";
 
-    private static readonly IReadOnlySet<MirrorState> AbnormalStates = new HashSet<MirrorState>
+    private static readonly ISet<MirrorState> AbnormalStates = new HashSet<MirrorState>
     {
         MirrorState.Suspended,
         MirrorState.Disconnected,
