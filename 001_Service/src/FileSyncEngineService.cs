@@ -104,17 +104,16 @@ public sealed class FileSyncEngineService : BackgroundService
     {
         // Zero or a negative value falls back to 60 s.
         var intervalSeconds = fileSync.PollingIntervalSeconds > 0 ? fileSync.PollingIntervalSeconds : 60;
-        using var timer = new PeriodicTimer(TimeSpan.FromSeconds(intervalSeconds));
         ServiceLog.Write(_localStore, _logger, LogLevel.Information, Source,
             $"File_Sync_Engine 已启动（轮询模式，每 {intervalSeconds} 秒全量扫描），源目录 [{fileSync.SourceDir}]。");
         try
         {
-            // The do-while runs one cycle immediately at startup, before the first timer tick.
+            // The do-while runs one cycle immediately at startup, before the first wait.
             do
             {
                 RunCycle(fileSync, stoppingToken);
             }
-            while (await timer.WaitForNextTickAsync(stoppingToken));
+            while (await Task.Delay(TimeSpan.FromSeconds(intervalSeconds), stoppingToken).ContinueWith(_ => true, TaskContinuationOptions.OnlyOnRanToCompletion));
         }
         catch (OperationCanceledException)
         {
@@ -148,9 +147,6 @@ public sealed class FileSyncEngineService : BackgroundService
         // 监听器既把具体文件入队到 channel，也实时处理新建 / 重命名的文件夹。
         var watcher = FileSystemChangeWatcher.TryCreate(fileSync,
             file => OnRealtimeFile(file, channel.Writer),
-            null,
-            null,
-            null,
             relativeDir => OnDirectoryEvent(fileSync, relativeDir, channel.Writer));
         watcher?.Start();
 
@@ -493,7 +489,7 @@ public sealed class FileSyncEngineService : BackgroundService
     /// 起<b>早于</b>止为<b>日间</b>半开区间 [Start, End)；起<b>晚于</b>止为<b>跨夜</b>半开区间，
     /// 覆盖「起 … 24:00 … 止」（如 22:00–02:00）。
     /// </summary>
-    private static bool IsWithinReconcileWindow(FileSyncConfig cfg, DateTime now)
+    public static bool IsWithinReconcileWindow(FileSyncConfig cfg, DateTime now)
     {
         if (!TryParseHourMinute(cfg.ReconcileWindowStart, out var start) || !TryParseHourMinute(cfg.ReconcileWindowEnd, out var end) || start == end)
         {
@@ -856,11 +852,11 @@ public sealed class FileSyncEngineService : BackgroundService
         });
         var @event = new MonitoringEvent(
             Guid.NewGuid().ToString("N"),
-            MonitoringEventType.FileSyncException,
+            MonitoringEventType.FileSyncAlert,
             Source,
             DateTime.UtcNow,
             payload,
-            $"{MonitoringEventType.FileSyncException}|{file.RelativePath}");
+            $"{MonitoringEventType.FileSyncAlert}|{file.RelativePath}");
         _publisher.Publish(@event);
     }
 }

@@ -9,7 +9,7 @@ namespace Tests.Core;
 
 public class BaiduPanUploaderTests
 {
-    private static (string Access, string Refresh) Authorize(string url)
+    internal static (string Access, string Refresh) Authorize(string url)
     {
         using var http = new HttpClient();
         string Get(string path) => http.GetStringAsync(url + path).GetAwaiter().GetResult();

@@ -167,6 +167,11 @@ public sealed class BaiduPanUploader : IBaiduPanUploader
 
     private void WithTokenRefresh(Action action)
     {
+        if (string.IsNullOrEmpty(_accessToken) && string.IsNullOrEmpty(_refreshToken))
+        {
+            throw new BaiduPanApiException("未配置百度网盘 access token。");
+        }
+
         try
         {
             action();
