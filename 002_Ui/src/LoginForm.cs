@@ -45,7 +45,7 @@ public partial class LoginForm : Form
         }
 
         FailedAttempts++;
-        _messageLabel.Text = result.Message ?? "密码错误。";
+        _messageLabel.Text = result.ErrorMessage ?? "密码错误。";
         _passwordTextBox.SelectAll();
         _passwordTextBox.Focus();
 

@@ -483,7 +483,7 @@ public partial class MainForm : Form
         var latestVersion = string.IsNullOrEmpty(_latestKnownVersion) ? "未知（请点击「检查更新」）" : _latestKnownVersion;
         var license = LicenseGate?.Current;
         var status = DescribeLicense(license);
-        DateOnly? expireDate = license?.ExpireDate;
+        DateTime? expireDate = license?.ExpireDate;
         // A licence with no expire date is shown as permanent. "Unknown" is only shown when there
         // is no licence status at all.
         var expires = expireDate?.ToString("yyyy-MM-dd") ?? (license is not null ? "永久" : "未知");

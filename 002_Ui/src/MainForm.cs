@@ -3,12 +3,9 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Core.Abstractions;
 using Core.Configuration;
-using Core.Validation;
 using Microsoft.Data.SqlClient;
 using Licensing.Abstractions;
 using Licensing.Models;
-
-using AppJson = Core.Json.AppJson;
 
 namespace Ui;
 
@@ -31,109 +28,6 @@ public partial class MainForm : Form
     private LicenseStatusKind _licenseStatus;
 
     private System.ComponentModel.IContainer? components;
-    private Panel _brandPanel;
-    private PictureBox _logoPictureBox;
-    private Button _runButton;
-    private Button _stopRunButton;
-    private Label _runStatusLabel;
-    private TabControl _tabControl;
-    private TabPage _configTab;
-    private TabPage _statusTab;
-    private TabPage _serviceTab;
-    private Panel _configScrollPanel;
-    private Panel _configButtonPanel;
-    private Button _saveConfigButton;
-    private Button _reloadConfigButton;
-    private Label _configMessageLabel;
-    private FolderBrowserDialog _folderBrowserDialog;
-    private GroupBox _fileSyncGroup;
-    private Label _sourceDirLabel;
-    private TextBox _sourceDirText;
-    private Button _sourceDirBrowse;
-    private Label _backupServerDirLabel;
-    private TextBox _backupServerDirText;
-    private Button _backupServerDirBrowse;
-    private Label _pollingIntervalLabel;
-    private NumericUpDown _pollingIntervalNumeric;
-    private Label _reconcileIntervalLabel;
-    private NumericUpDown _reconcileIntervalNumeric;
-    private CheckBox _enableFsWatchCheck;
-    private Label _fileSyncBaiduDirLabel;
-    private TextBox _fileSyncBaiduDirText;
-    private GroupBox _baiduGroup;
-    private Label _accessTokenLabel;
-    private TextBox _accessTokenText;
-    private Label _refreshTokenLabel;
-    private TextBox _refreshTokenText;
-    private Label _appKeyLabel;
-    private TextBox _appKeyText;
-    private Label _secretKeyLabel;
-    private TextBox _secretKeyText;
-    private Label _baiduHelpLabel;
-    private LinkLabel _baiduHelpLink;
-    private LinkLabel _baiduTokenLink;
-    private Label _authCodeLabel;
-    private TextBox _authCodeText;
-    private Button _exchangeTokenButton;
-    private Button _refreshTokenButton;
-    private GroupBox _dingTalkGroup;
-    private Label _webhookUrlLabel;
-    private TextBox _webhookUrlText;
-    private Label _dingSecretLabel;
-    private TextBox _dingSecretText;
-    private Label _maxRetriesLabel;
-    private NumericUpDown _maxRetriesNumeric;
-    private Label _suppressWindowLabel;
-    private NumericUpDown _suppressWindowNumeric;
-    private Label _dingTalkHelpLabel;
-    private LinkLabel _dingTalkDocLink;
-    private Button _dingTalkTestButton;
-    private GroupBox _retentionAuthGroup;
-    private Label _localRetentionLabel;
-    private NumericUpDown _localRetentionNumeric;
-    private Label _logRetentionLabel;
-    private NumericUpDown _logRetentionNumeric;
-    private Label _maxAttemptsLabel;
-    private NumericUpDown _maxAttemptsNumeric;
-    private CheckBox _deleteAfterUploadCheck;
-    private Button _changePasswordButton;
-    private GroupBox _mirrorGroup;
-    private Button _mirrorAddButton;
-    private Button _mirrorEditButton;
-    private Button _mirrorDeleteButton;
-    private DataGridView _mirrorGrid;
-    private DataGridViewTextBoxColumn _mirrorNameColumn;
-    private DataGridViewTextBoxColumn _mirrorConnColumn;
-    private DataGridViewTextBoxColumn _mirrorPollColumn;
-    private DataGridViewTextBoxColumn _mirrorDbsColumn;
-    private GroupBox _jobsGroup;
-    private Button _jobsAddButton;
-    private Button _jobsEditButton;
-    private Button _jobsDeleteButton;
-    private DataGridView _jobsGrid;
-    private DataGridViewTextBoxColumn _jobNameColumn;
-    private DataGridViewTextBoxColumn _jobConnColumn;
-    private DataGridViewTextBoxColumn _jobDatabaseColumn;
-    private DataGridViewTextBoxColumn _jobScheduleColumn;
-    private DataGridViewTextBoxColumn _jobLocalDirColumn;
-    private DataGridViewTextBoxColumn _jobMaxRetriesColumn;
-    private DataGridViewTextBoxColumn _jobBaiduDirColumn;
-    private DataGridViewTextBoxColumn _jobDiffColumn;
-    private DataGridViewTextBoxColumn _jobFullDayColumn;
-    private DataGridViewTextBoxColumn _jobMonthlyColumn;
-    private Panel _statusButtonPanel;
-    private Button _refreshButton;
-    private SplitContainer _statusSplit;
-    private Label _eventsLabel;
-    private DataGridView _eventsGrid;
-    private Label _logsLabel;
-    private DataGridView _logsGrid;
-    private Label _serviceInfoLabel;
-    private Button _installButton;
-    private Button _uninstallButton;
-    private Button _startButton;
-    private Button _stopButton;
-    private Label _serviceMessageLabel;
 
     /// <summary>
     /// These controls are created inline rather than by the designer. Their layout and events are
@@ -212,10 +106,13 @@ public partial class MainForm : Form
             RefreshStatus();
             RefreshServiceStatus();
             InitializeLicensing();
+            LoadWindowIcon();
+            LoadBrandLogo();
             LoadCachedBranding();
             // The task is discarded. RefreshBrandingAsync catches its own failures, so nothing is
             // left unobserved.
             _ = RefreshBrandingAsync();
+            _ = RunUpdateCheckAsync(isManualCheck: false);
         };
     }
 
@@ -333,8 +230,8 @@ public partial class MainForm : Form
 
         // '\r' and '\n' are both separators, so Windows CRLF line breaks leave no empty or
         // half-trimmed entries.
-        var parts = text.Split(new[] { '\n', '\r', ',', ';' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        return string.Join(";", parts);
+        var parts = text.Split(new[] { '\n', '\r', ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
+        return string.Join(";", parts.Select(p => p.Trim()).Where(p => p.Length > 0));
     }
 
     private void BuildServiceStatusPanel()
