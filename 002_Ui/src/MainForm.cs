@@ -80,6 +80,9 @@ public partial class MainForm : Form
         // must run after it. BuildExcludeGlobsInput shifts the controls that exist when it runs,
         // so controls added by later steps are not moved by its offset.
         InitializeComponent();
+        // net48 (and Mono) anchor controls against the parent's size when they are added, so the
+        // docked panels get their real size before the Build* steps add anchored controls.
+        PerformLayout();
         BuildReconcileWindowInputs();
         BuildExcludeGlobsInput();
         BuildServiceStatusPanel();
