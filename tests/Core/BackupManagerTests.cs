@@ -51,6 +51,21 @@ public class BackupManagerTests
     }
 
     [Fact]
+    public void RunBackup_DefaultExecutor_ReportsTheSqlServerConnectionError()
+    {
+        using var temp = new TempDir();
+        var store = new LocalStore(temp.File("db.sqlite"));
+        store.EnsureCreated();
+        var job = Job(temp.Path) with { ConnectionString = "Server=tcp:127.0.0.1,9;Database=Sales;User Id=sa;Password=x;Connect Timeout=3;TrustServerCertificate=True" };
+
+        var result = new BackupManager(store).RunBackup(job);
+
+        Assert.Equal(TaskResult.Failure, result.Result);
+        Assert.Contains("SQL Server", result.FailureReason);
+        Assert.Equal(MonitoringEventType.BackupAlert, Assert.Single(store.GetRecentEvents(10)).EventType);
+    }
+
+    [Fact]
     public void Compress_ThenDecompress_RoundTrips()
     {
         using var temp = new TempDir();
