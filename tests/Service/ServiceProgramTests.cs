@@ -20,7 +20,7 @@ public class ServiceProgramTests
 
     internal static Process Run(string args, IDictionary<string, string> env)
     {
-        var psi = new ProcessStartInfo("mono", $"\"{ServiceExe}\" {args}") { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true };
+        var psi = new ProcessStartInfo("mono", $"\"{ServiceExe}\" {args}") { UseShellExecute = false };
         foreach (var pair in env)
         {
             psi.EnvironmentVariables[pair.Key] = pair.Value;
@@ -76,6 +76,7 @@ public class ServiceCommandTests
         {
             ["PATH"] = Repo.Stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"),
             ["SC_STUB_DIR"] = temp.Path,
+            ["DBM_DATA_DIR"] = temp.Path,
         };
         int Run(string flag)
         {
