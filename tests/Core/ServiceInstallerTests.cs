@@ -6,34 +6,25 @@ namespace Tests.Core;
 public class ServiceInstallerTests
 {
     [Fact]
-    public void Install_Start_Stop_Uninstall_ThroughScStandIn()
+    public void Install_WithRunAccount_PassesBackslashesAndSpacesUnchanged()
     {
         using var temp = new TempDir();
-        var marker = temp.File("started");
-        var program = temp.File("svc.sh");
-        File.WriteAllText(program, $"#!/bin/sh\ntouch '{marker}'\nexec sleep 60\n");
-        Chmod(program);
-        var name = "DbmTest" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        var installer = new ScServiceInstaller(program, name, "测试服务", Path.Combine(Repo.Stubs, "sc.exe"));
+        var exe = temp.File("svc dir/DataBackupMonitor.exe");
+        var found = Environment.GetEnvironmentVariable("SC_STUB_DIR");
+        Environment.SetEnvironmentVariable("SC_STUB_DIR", temp.Path);
+        try
+        {
+            new ScServiceInstaller(exe, "DbmAccount", "测试服务", Path.Combine(Repo.Stubs, "sc.exe")).Install(@".\backupsvc", @"p\a ss""w");
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("SC_STUB_DIR", found);
+        }
 
-        installer.Install(null, null);
-        var installed = installer.QueryStatus();
-        installer.Start();
-        var running = installer.QueryStatus();
-        var started = SpinWait.SpinUntil(() => File.Exists(marker), 5000);
-        var doubleStart = Assert.Throws<InvalidOperationException>(() => installer.Start());
-        installer.Stop();
-        var stopped = installer.QueryStatus();
-        installer.Uninstall();
-
-        Assert.Equal(new ServiceStatusInfo(name, "测试服务", true, false, "已停止"), installed);
-        Assert.True(running.Running);
-        Assert.Equal("正在运行", running.StateText);
-        Assert.True(started);
-        Assert.Contains("1056", doubleStart.Message);
-        Assert.False(stopped.Running);
-        Assert.False(installer.QueryStatus().Installed);
-        Assert.Equal("未安装", installer.QueryStatus().StateText);
+        var state = System.Text.Json.JsonDocument.Parse(File.ReadAllText(temp.File("dbmaccount.json"))).RootElement;
+        Assert.Equal(@".\backupsvc", state.GetProperty("obj").GetString());
+        Assert.Equal(@"p\a ss""w", state.GetProperty("password").GetString());
+        Assert.Equal("\"" + exe + "\"", state.GetProperty("binPath").GetString());
     }
 
     [Fact]

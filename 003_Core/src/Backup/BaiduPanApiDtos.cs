@@ -12,7 +12,7 @@ public sealed record PrecreateResult(string UploadId, IReadOnlyList<int> BlocksT
 /// </summary>
 public sealed record TokenRefreshResult(string AccessToken, string RefreshToken, int ExpiresInSeconds);
 
-public class BaiduPanApiException : System.Exception
+public sealed class BaiduPanApiException : System.Exception
 {
     public BaiduPanApiException(string message) : base(message)
     {

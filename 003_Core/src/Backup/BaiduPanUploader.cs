@@ -84,18 +84,13 @@ public sealed class BaiduPanUploader : IBaiduPanUploader
 
     private void Upload(string archivePath, string remotePath)
     {
-        var data = File.ReadAllBytes(archivePath);
-        var blocks = new List<byte[]>();
-        for (var offset = 0; offset < data.Length || blocks.Count == 0; offset += BlockSize)
-        {
-            blocks.Add(data.Skip(offset).Take(BlockSize).ToArray());
-        }
-
-        var blockList = JsonSerializer.Serialize(blocks.Select(Md5Hex).ToArray());
+        using var file = File.OpenRead(archivePath);
+        var blockCount = (int)Math.Max(1, (file.Length + BlockSize - 1) / BlockSize);
+        var blockList = JsonSerializer.Serialize(Enumerable.Range(0, blockCount).Select(i => Md5Hex(ReadBlock(file, i))).ToArray());
         var fields = new Dictionary<string, string>
         {
             ["path"] = remotePath,
-            ["size"] = data.Length.ToString(),
+            ["size"] = file.Length.ToString(),
             ["isdir"] = "0",
             ["autoinit"] = "1",
             ["rtype"] = "3",
@@ -107,13 +102,29 @@ public sealed class BaiduPanUploader : IBaiduPanUploader
         {
             var url = $"{_uploadBase}/rest/2.0/pcs/superfile2?method=upload&type=tmpfile&access_token={Uri.EscapeDataString(_accessToken)}"
                       + $"&path={Uri.EscapeDataString(remotePath)}&uploadid={Uri.EscapeDataString(pre.UploadId)}&partseq={index}";
-            using var content = new MultipartFormDataContent { { new ByteArrayContent(blocks[index]), "file", "blob" } };
+            using var content = new MultipartFormDataContent { { new ByteArrayContent(ReadBlock(file, index)), "file", "blob" } };
             Check(Send(new HttpRequestMessage(HttpMethod.Post, url) { Content = content }));
         }
 
         fields.Remove("autoinit");
         fields["uploadid"] = pre.UploadId;
         Api("xpan/file", "create", fields);
+    }
+
+    private static byte[] ReadBlock(FileStream file, int index)
+    {
+        file.Position = (long)index * BlockSize;
+        var block = new byte[Math.Min(BlockSize, Math.Max(0, file.Length - file.Position))];
+        for (int read = 0, n; read < block.Length; read += n)
+        {
+            n = file.Read(block, read, block.Length - read);
+            if (n == 0)
+            {
+                throw new EndOfStreamException();
+            }
+        }
+
+        return block;
     }
 
     private static PrecreateResult Precreate(JsonElement reply)
@@ -152,7 +163,7 @@ public sealed class BaiduPanUploader : IBaiduPanUploader
         }
     }
 
-    /// <summary>errno 非 0 时抛出；令牌错误抛出 <see cref="TokenRejectedException"/>。</summary>
+    /// <summary>errno 非 0 时抛出 <see cref="BaiduPanApiException"/>，errno 记在其 Data 中。</summary>
     private static JsonElement Check(JsonElement reply)
     {
         var errno = reply.TryGetProperty("errno", out var e) && e.ValueKind == JsonValueKind.Number ? e.GetInt32() : 0;
@@ -161,8 +172,9 @@ public sealed class BaiduPanUploader : IBaiduPanUploader
             return reply;
         }
 
-        var message = $"百度网盘接口错误 errno={errno}";
-        throw TokenErrors.Contains(errno) ? new TokenRejectedException(message) : new BaiduPanApiException(message);
+        var error = new BaiduPanApiException($"百度网盘接口错误 errno={errno}");
+        error.Data["errno"] = errno;
+        throw error;
     }
 
     private void WithTokenRefresh(Action action)
@@ -176,7 +188,7 @@ public sealed class BaiduPanUploader : IBaiduPanUploader
         {
             action();
         }
-        catch (TokenRejectedException) when (!string.IsNullOrEmpty(_refreshToken))
+        catch (BaiduPanApiException ex) when (ex.Data["errno"] is int errno && TokenErrors.Contains(errno) && !string.IsNullOrEmpty(_refreshToken))
         {
             var refreshed = RefreshToken();
             _accessToken = refreshed.AccessToken;
@@ -214,12 +226,5 @@ public sealed class BaiduPanUploader : IBaiduPanUploader
     {
         using var md5 = MD5.Create();
         return string.Concat(md5.ComputeHash(block).Select(b => b.ToString("x2")));
-    }
-
-    private sealed class TokenRejectedException : BaiduPanApiException
-    {
-        public TokenRejectedException(string message) : base(message)
-        {
-        }
     }
 }

@@ -72,7 +72,7 @@ public sealed class RaidStateProvider : IRaidStateProvider
 
         using var process = Process.Start(psi) ?? throw new InvalidOperationException("无法启动工具：" + fileName);
         var stderr = process.StandardError.ReadToEndAsync();
-        var output = process.StandardOutput.ReadToEnd();
+        var output = process.StandardOutput.ReadToEndAsync();
         if (!process.WaitForExit((int)ToolTimeout.TotalMilliseconds))
         {
             process.Kill();
@@ -84,7 +84,7 @@ public sealed class RaidStateProvider : IRaidStateProvider
             throw new InvalidOperationException($"工具返回错误（退出码 {process.ExitCode}）：{stderr.GetAwaiter().GetResult().Trim()}");
         }
 
-        return output;
+        return output.GetAwaiter().GetResult();
     }
 
     /// <summary>storcli / perccli：「DG/VD TYPE State Access ... Name」表格行，State 为 Optl/Dgrd/Pdgd/Rec/OfLn。</summary>
