@@ -14,3 +14,19 @@ public sealed class TempDir : IDisposable
         try { Directory.Delete(Path, true); } catch (IOException) { }
     }
 }
+
+/// <summary>Sets an environment variable of this process; Dispose puts back the value it found.</summary>
+public sealed class EnvironmentVariable : IDisposable
+{
+    private readonly string _name;
+    private readonly string? _found;
+
+    public EnvironmentVariable(string name, string value)
+    {
+        _name = name;
+        _found = Environment.GetEnvironmentVariable(name);
+        Environment.SetEnvironmentVariable(name, value);
+    }
+
+    public void Dispose() => Environment.SetEnvironmentVariable(_name, _found);
+}

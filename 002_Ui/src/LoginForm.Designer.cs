@@ -82,7 +82,7 @@ partial class LoginForm
         AcceptButton = _okButton;
         CancelButton = _cancelButton;
         AutoScaleDimensions = new System.Drawing.SizeF(7F, 17F);
-        AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+        AutoScaleMode = System.Windows.Forms.AutoScaleMode.None;
         ClientSize = new System.Drawing.Size(384, 146);
         Controls.Add(_promptLabel);
         Controls.Add(_passwordTextBox);

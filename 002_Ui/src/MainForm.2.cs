@@ -278,11 +278,15 @@ public partial class MainForm : Form
             $"发现新版本 {result.LatestVersion}（当前 {result.CurrentVersion}）。是否立即更新？{notes}",
             () => DownloadAndApplyAsync(result),
             "稍后");
-        if (dialog.ShowDialog(this) != DialogResult.OK)
+        if (dialog.ShowDialog(this) == DialogResult.OK)
         {
-            // Any close other than OK records this version as deferred.
-            _deferredUpdateVersion = result.LatestVersion;
+            // OK means the updater was launched; the exit waits until the dialog's modal loop has ended.
+            Application.Exit();
+            return;
         }
+
+        // Any other close records this version as deferred.
+        _deferredUpdateVersion = result.LatestVersion;
     }
 
     private async Task ShowMandatoryUpdateAsync(UpdateCheckResult result)
@@ -298,11 +302,9 @@ public partial class MainForm : Form
                 "在完成更新前无法继续使用本程序。",
                 () => DownloadAndApplyAsync(result),
                 "退出");
-            if (dialog.ShowDialog(this) != DialogResult.OK)
-            {
-                // Declining a mandatory update closes the application.
-                Application.Exit();
-            }
+            // OK means the updater was launched; declining a mandatory update closes the application too.
+            dialog.ShowDialog(this);
+            Application.Exit();
         }
         finally
         {
@@ -313,7 +315,7 @@ public partial class MainForm : Form
     /// <summary>
     /// Downloads the verified package, then applies it. Returns true iff the
     /// download succeeded AND the updater was launched (after which the
-    /// application exits); otherwise returns false.
+    /// caller exits the application); otherwise returns false.
     /// </summary>
     private async Task<bool> DownloadAndApplyAsync(UpdateCheckResult update)
     {
@@ -362,10 +364,9 @@ public partial class MainForm : Form
         }
 
         string targetDir = AppContext.BaseDirectory;
-        // The relaunch path falls back from ProcessPath to the main module file name. If neither
-        // is available it becomes empty, and the "--relaunch" pair is then left out of the
-        // arguments.
-        string relaunchExe = Environment.ProcessPath ?? Process.GetCurrentProcess().MainModule?.FileName ?? string.Empty;
+        // The relaunch path is the console's own executable (under Mono ProcessPath is the mono
+        // binary). If it is empty, the "--relaunch" pair is left out of the arguments.
+        string relaunchExe = typeof(MainForm).Assembly.Location;
         int pid = Environment.ProcessId;
 
         // The Updater will overwrite this installation directory (which includes
@@ -419,9 +420,8 @@ public partial class MainForm : Form
             return false;
         }
 
-        // Exit only after Process.Start has returned without throwing. Every earlier failure
-        // returns false and leaves this process running.
-        Application.Exit();
+        // True only after Process.Start has returned without throwing; the caller then exits once
+        // the update dialog has closed. Every earlier failure returns false and leaves this process running.
         return true;
     }
 

@@ -695,6 +695,12 @@ public partial class MainForm : Form
                 IConfigManager newManager = ConfigManagerFactory(newPassword);
                 newManager.Save(newConfig);
                 _descriptorStore.Save(newAuth);
+                // The licensing config is encrypted with the password too; when one exists it is
+                // re-saved under the new password so its address and licence key stay readable.
+                if (!string.IsNullOrEmpty(StartupPassphrase) && LicensingConfigStore?.Load(StartupPassphrase!) is { } licensing)
+                {
+                    LicensingConfigStore.Save(licensing, newPassword);
+                }
 
                 // Memory state is switched only after the config and descriptor saves have both
                 // gone through without throwing.

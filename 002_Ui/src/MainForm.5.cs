@@ -1085,7 +1085,7 @@ public partial class MainForm : Form
         Name     = "MainForm";
         Text     = BaseTitle;
         AutoScaleDimensions = new System.Drawing.SizeF(7F, 17F);
-        AutoScaleMode = AutoScaleMode.Font;
+        AutoScaleMode = AutoScaleMode.None;
         ClientSize = new System.Drawing.Size(900, 600);
         StartPosition = FormStartPosition.CenterScreen;
         ResumeLayout(false);

@@ -95,12 +95,12 @@ public sealed class MandatoryUpdateDialog : Form
             _statusLabel.Text = "更新出错：" + ex.Message;
         }
 
-        // On success both buttons stay disabled and the progress bar keeps running. The delegate
-        // is expected to restart the program, so the dialog offers no way out.
+        // On success the dialog closes with OK; the caller then exits so the updater can restart the program.
         if (ok)
         {
             _statusLabel.ForeColor = Color.SeaGreen;
             _statusLabel.Text = "更新已开始，程序即将关闭并重启…";
+            DialogResult = DialogResult.OK;
             return;
         }
 

@@ -11,8 +11,8 @@ public class RaidTests
     {
         using var temp = new TempDir();
         File.WriteAllText(temp.File("state.txt"), "VD_Data Dgrd\nVD_Sys Optl\n");
-        Environment.SetEnvironmentVariable("RAID_STUB_STATE", temp.File("state.txt"));
-        Environment.SetEnvironmentVariable("PATH", Repo.Stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        using var state = new EnvironmentVariable("RAID_STUB_STATE", temp.File("state.txt"));
+        using var path = new EnvironmentVariable("PATH", Repo.Stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
 
         var located = RaidToolLocator.TryLocate(RaidProviderType.LsiMegaRaid);
         var volumes = new RaidStateProvider().Collect(new RaidMonitorConfig(true, RaidProviderType.LsiMegaRaid, null, 3600));

@@ -10,15 +10,9 @@ public class ServiceInstallerTests
     {
         using var temp = new TempDir();
         var exe = temp.File("svc dir/DataBackupMonitor.exe");
-        var found = Environment.GetEnvironmentVariable("SC_STUB_DIR");
-        Environment.SetEnvironmentVariable("SC_STUB_DIR", temp.Path);
-        try
+        using (new EnvironmentVariable("SC_STUB_DIR", temp.Path))
         {
             new ScServiceInstaller(exe, "DbmAccount", "测试服务", Path.Combine(Repo.Stubs, "sc.exe")).Install(@".\backupsvc", @"p\a ss""w");
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("SC_STUB_DIR", found);
         }
 
         var state = System.Text.Json.JsonDocument.Parse(File.ReadAllText(temp.File("dbmaccount.json"))).RootElement;

@@ -26,6 +26,7 @@ public class LicensingTests
 
         Assert.Equal(new LicenseStatus(LicenseStatusKind.Unlicensed, "授权码 KEY-1 无效或未激活", 0, null), checkedStatus);
         Assert.Equal(LicenseStatusKind.Unlicensed, registered.Kind);
+        Assert.Same(registered, gate.Current);
         Assert.Equal(LicenseStatusKind.Unlicensed, (await noKey.CheckAsync(CancellationToken.None)).Kind);
         Assert.Equal(LicenseStatusKind.Unlicensed, (await offline.CheckAsync(CancellationToken.None)).Kind);
         Assert.Empty(saved);
@@ -38,6 +39,7 @@ public class LicensingTests
         Assert.True(WriteGuard.IsWriteAllowed(LicenseStatusKind.Licensed));
         Assert.True(WriteGuard.IsWriteAllowed(LicenseStatusKind.Grace));
         Assert.False(WriteGuard.IsWriteAllowed(LicenseStatusKind.Unlicensed));
+        Assert.False(WriteGuard.IsWriteAllowed(default), "a status not yet known allows no write");
 
         Assert.Equal(UpdatePromptDecision.Mandatory, UpdatePromptPolicy.Decide(UpdateKind.Mandatory, "2.0.0", "2.0.0", false));
         Assert.Equal(UpdatePromptDecision.Optional, UpdatePromptPolicy.Decide(UpdateKind.Optional, "2.0.0", "2.0.0", true));

@@ -66,11 +66,19 @@ public class ConsoleTests
 
     private static string Message(Form form) => string.Join("|", form.Controls.OfType<Label>().Select(l => l.Text));
 
+    private static LicensingConfigStore LicensingStore => new(new AesConfigCipher(), DataPaths.LicensingConfigFile);
+
+    /// <summary>Saves the licensing config that points the console at <paramref name="url"/>, as the licensing settings dialog does.</summary>
+    private static void PointLicensingAt(string url, string password)
+        => LicensingStore.Save(LicensingConfigStore.CreateDefault() with { ApiBaseUrl = url }, password);
+
     [Fact]
     public void FirstStartSetup_ThenLogin_WrongThenRight_AndEndAtLimit()
     {
         using var temp = new TempDir();
-        Environment.SetEnvironmentVariable("DBM_DATA_DIR", temp.Path);
+        using var vendor = new StubServer("vendor_server.py", "--packages", temp.Path);
+        using var dataDir = new EnvironmentVariable("DBM_DATA_DIR", temp.Path);
+        PointLicensingAt(vendor.Url, "pw-1");
         string? setupMessage = null, loginMessage = null;
 
         RunConsole(
@@ -112,8 +120,8 @@ public class ConsoleTests
     {
         using var temp = new TempDir();
         using var vendor = new StubServer("vendor_server.py", "--packages", temp.Path);
-        Environment.SetEnvironmentVariable("DBM_DATA_DIR", temp.Path);
-        new LicensingConfigStore(new AesConfigCipher(), DataPaths.LicensingConfigFile).Save(LicensingConfigStore.CreateDefault() with { ApiBaseUrl = vendor.Url }, "pw");
+        using var dataDir = new EnvironmentVariable("DBM_DATA_DIR", temp.Path);
+        PointLicensingAt(vendor.Url, "pw");
         var store = new LocalStore(DataPaths.DatabaseFile);
         store.EnsureCreated();
         store.WriteEvent(new MonitoringEvent("e1", MonitoringEventType.FileSyncAlert, "File_Sync_Engine", DateTime.UtcNow, "{}", "FileSyncAlert|a.txt"));
@@ -135,12 +143,71 @@ public class ConsoleTests
                 Field<TextBox>(main, "_sourceDirText").Text = "edited, not saved";
                 Field<Button>(main, "_reloadConfigButton").PerformClick();
                 Assert.Equal("/data/source", Field<TextBox>(main, "_sourceDirText").Text);
+                Field<Button>(main, "_changePasswordButton").PerformClick();
                 main.Close();
-            }));
+            }),
+            On<ChangePasswordDialog>(f => TypeAndOk(f, "pw", "pw-new", "pw-new")),
+            (f => f.Text == "登录密码已修改", f => f.Close()));
 
         Assert.Contains("授权码", banner);
         Assert.Contains("FileSyncAlert|a.txt", events!.Single().ToString());
         Assert.Contains("已启动", logs!.Single().ToString());
-        Assert.Equal("/data/source", new ConfigManager(new AesConfigCipher(), DataPaths.ConfigFile, "pw").Load().FileSync.SourceDir);
+        Assert.Equal("/data/source", new ConfigManager(new AesConfigCipher(), DataPaths.ConfigFile, "pw-new").Load().FileSync.SourceDir);
+        Assert.Equal(vendor.Url, LicensingStore.Load("pw-new")?.ApiBaseUrl);
+    }
+
+    [Fact]
+    public void MainWindow_RefusesWrites_BeforeTheLicenceCheckAnswers()
+    {
+        using var temp = new TempDir();
+        using var dataDir = new EnvironmentVariable("DBM_DATA_DIR", temp.Path);
+        var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        silent.Start();
+        PointLicensingAt("http://127.0.0.1:" + ((System.Net.IPEndPoint)silent.LocalEndpoint).Port, "pw");
+        bool? allowed = null, saveEnabled = null;
+
+        try
+        {
+            RunConsole(
+                On<SetupForm>(f => TypeAndOk(f, "pw", "pw")),
+                On<MainForm>(main =>
+                {
+                    saveEnabled = Field<Button>(main, "_saveConfigButton").Enabled;
+                    allowed = (bool)typeof(MainForm).GetMethod("GuardWrite", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(main, null)!;
+                    main.Close();
+                }),
+                (f => f.Text == "操作被拒绝", f => f.Close()));
+        }
+        finally
+        {
+            silent.Stop();
+        }
+
+        Assert.False(saveEnabled);
+        Assert.False(allowed);
+    }
+
+    [Fact]
+    public void UpdateNow_HandsPackageToUpdater_AndConsoleExits()
+    {
+        using var temp = new TempDir();
+        Directory.CreateDirectory(temp.File("packages"));
+        File.WriteAllText(temp.File("packages/9.9.9.zip"), "package");
+        using var vendor = new StubServer("vendor_server.py", "--packages", temp.File("packages"));
+        using var dataDir = new EnvironmentVariable("DBM_DATA_DIR", temp.Path);
+        PointLicensingAt(vendor.Url, "pw");
+        var staged = Directory.GetDirectories(Path.GetTempPath(), "DBM-Updater-*");
+
+        RunConsole(
+            On<SetupForm>(f => TypeAndOk(f, "pw", "pw")),
+            On<MandatoryUpdateDialog>(f => f.Controls.OfType<Button>().First(b => b.Text == "立即更新").PerformClick()));
+
+        var updater = Assert.Single(Directory.GetDirectories(Path.GetTempPath(), "DBM-Updater-*").Except(staged));
+        var pgrep = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pgrep", $"-f {updater}") { UseShellExecute = false, RedirectStandardOutput = true })!;
+        var commandLine = File.ReadAllText($"/proc/{pgrep.StandardOutput.ReadLine()}/cmdline").Replace('\0', ' ');
+        System.Diagnostics.Process.Start("pkill", $"-f {updater}")!.WaitForExit();
+        Directory.Delete(updater, true);
+        Assert.Contains("--relaunch " + typeof(MainForm).Assembly.Location, commandLine);
+        Assert.Contains("--pid " + Environment.ProcessId, commandLine);
     }
 }

@@ -58,10 +58,9 @@ public sealed class HttpLicenseGate : ILicenseGate
         {
             _licenseKey = licenseKey.Trim();
             _saveLicenseKey(_licenseKey);
-            Current = status;
         }
 
-        return status;
+        return Current = status;
     }
 
     public void StartPeriodicRecheck(TimeSpan interval, Action<LicenseStatus> onStatus)

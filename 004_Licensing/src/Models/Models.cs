@@ -3,7 +3,7 @@ namespace Licensing.Models;
 /// <summary>授权与更新客户端配置；LicenseKey 为空表示尚未注册。</summary>
 public sealed record LicensingClientConfig(string ApiBaseUrl, string ProductCode, string ApiKey, string? LicenseKey);
 
-public enum LicenseStatusKind { Licensed, Grace, Unlicensed }
+public enum LicenseStatusKind { Unlicensed, Licensed, Grace }
 
 /// <summary>ExpireDate 为 null 表示永久授权（或未知）。</summary>
 public sealed record LicenseStatus(LicenseStatusKind Kind, string? Reason, int GraceDaysRemaining, DateTime? ExpireDate);
