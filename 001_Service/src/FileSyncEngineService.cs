@@ -489,7 +489,7 @@ public sealed class FileSyncEngineService : BackgroundService
     /// 起<b>早于</b>止为<b>日间</b>半开区间 [Start, End)；起<b>晚于</b>止为<b>跨夜</b>半开区间，
     /// 覆盖「起 … 24:00 … 止」（如 22:00–02:00）。
     /// </summary>
-    public static bool IsWithinReconcileWindow(FileSyncConfig cfg, DateTime now)
+    private static bool IsWithinReconcileWindow(FileSyncConfig cfg, DateTime now)
     {
         if (!TryParseHourMinute(cfg.ReconcileWindowStart, out var start) || !TryParseHourMinute(cfg.ReconcileWindowEnd, out var end) || start == end)
         {

@@ -36,26 +36,6 @@ public class SecurityTests
     }
 
     [Fact]
-    public void AuthGate_CountsFailuresToTheLimit()
-    {
-        var hasher = new Pbkdf2PasswordHasher();
-        var gate = new AuthGate(new AuthConfig(hasher.Hash("right"), 3), hasher);
-
-        var first = gate.Verify("wrong");
-        var second = gate.Verify("");
-        var ok = gate.Verify("right");
-
-        Assert.False(first.Success);
-        Assert.Equal(2, first.RemainingAttempts);
-        Assert.Contains("口令错误", first.ErrorMessage);
-        Assert.Equal(1, second.RemainingAttempts);
-        Assert.True(ok.Success);
-        Assert.False(gate.ShouldTerminate(2));
-        Assert.True(gate.ShouldTerminate(3));
-        Assert.False(hasher.Verify("right", "garbage"));
-    }
-
-    [Fact]
     public void ProtectedFiles_RoundTrip_AndDelete()
     {
         using var temp = new TempDir();

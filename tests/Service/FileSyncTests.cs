@@ -81,8 +81,9 @@ public class FileSyncTests
     public void ReconcileWindow_SameDayAndAcrossMidnight(string start, string end, string now, bool inside)
     {
         var config = new FileSyncConfig("/src", "/dst", 60, true, "", ReconcileWindowStart: start, ReconcileWindowEnd: end);
+        var isWithin = typeof(FileSyncEngineService).GetMethod("IsWithinReconcileWindow", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
 
-        Assert.Equal(inside, FileSyncEngineService.IsWithinReconcileWindow(config, DateTime.Parse("2024-05-06 " + now)));
+        Assert.Equal(inside, isWithin.Invoke(null, new object[] { config, DateTime.Parse("2024-05-06 " + now) }));
     }
 
     [Theory]

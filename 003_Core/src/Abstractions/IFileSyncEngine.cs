@@ -5,7 +5,7 @@ namespace Core.Abstractions;
 public interface IFileSyncEngine
 {
     /// <summary>
-    /// Errors are reported through the outcome's Success and ErrorMessage.
+    /// Errors are reported through the outcome's Status and FailureReason.
     /// </summary>
     SyncOutcome SyncFile(FileMeta file);
 }

@@ -21,7 +21,7 @@ public static class ServicePassphraseProtector
 }
 
 /// <summary>
-/// 服务安装凭据文件：提权安装时由管理端临时写入运行账户与密码，服务的 --install 读取后即删除。
+/// 服务安装凭据文件：提权安装时由管理端临时写入运行账户与密码，服务的 --install 读取，管理端在安装结束后删除。
 /// </summary>
 public static class ServiceInstallCredentials
 {
