@@ -1,5 +1,7 @@
 using Core.Domain;
 using Core.Infrastructure;
+using Dapper;
+using Microsoft.Data.Sqlite;
 
 namespace Tests.Core;
 
@@ -40,5 +42,16 @@ public class LocalStoreTests
         Assert.Equal(new[] { "e2", "e1" }, store.GetRecentEvents(10).Select(e => e.Id));
         Assert.Equal(1, store.PurgeExpiredLogs(TimeSpan.FromDays(30), now));
         Assert.Equal("新日志", Assert.Single(store.GetRecentLogs(10)).Message);
+
+        // More expired rows than SQLite's host-parameter limit (Debian's libsqlite3: 250000) are purged as well.
+        using (var connection = new SqliteConnection("Data Source=" + temp.File("db.sqlite")))
+        {
+            connection.Open();
+            using var transaction = connection.BeginTransaction();
+            connection.Execute("INSERT INTO LOG_ENTRY (id, level, source, message, created_at) VALUES (@Id, 'Info', 'Test', '旧日志', @CreatedAt)",
+                Enumerable.Range(0, 250001).Select(i => new { Id = "old" + i, CreatedAt = now.AddDays(-40).ToString("o") }), transaction);
+            transaction.Commit();
+        }
+        Assert.Equal(250001, store.PurgeExpiredLogs(TimeSpan.FromDays(30), now));
     }
 }
