@@ -513,6 +513,10 @@ public partial class MainForm : Form
                     SetServiceMessage(string.IsNullOrEmpty(message) ? "安装失败。" : "安装：" + message, isError: true);
                 }
             }
+            catch (Exception ex)
+            {
+                SetServiceMessage($"安装失败：{ex.Message}", isError: true);
+            }
             finally
             {
                 if (saved) ServiceInstallCredentials.Delete(credPath);
@@ -556,8 +560,11 @@ public partial class MainForm : Form
         if (confirm != DialogResult.Yes) return;
 
         ExecuteServiceOperation("--uninstall", () => _serviceInstaller.Uninstall(), "服务已卸载。", "卸载");
-        // The stored passphrase is deleted whether or not the uninstall reported success.
-        ServicePassphraseProtector.Delete(UiCompositionRoot.ResolveServicePassphrasePath());
+        // The stored passphrase is deleted only once the service is no longer installed.
+        if (!_serviceInstaller.QueryStatus().Installed)
+        {
+            ServicePassphraseProtector.Delete(UiCompositionRoot.ResolveServicePassphrasePath());
+        }
     }
 
     private void OnStartServiceClick(object sender, EventArgs e)
