@@ -99,7 +99,7 @@ public sealed class BackupManager : IBackupManager
                 Result: TaskResult.Failure,
                 CreatedAt: _clock()));
 
-            // FR-15：备份失败告警入队
+            // 备份失败告警入队
             _store.WriteEvent(BuildBackupAlert(job.Name, reason, _clock()));
 
             return new BackupResult(
@@ -112,7 +112,7 @@ public sealed class BackupManager : IBackupManager
     }
 
     /// <summary>
-    /// 依 <see cref="BackupJob.UseMonthlyFolders"/> 计算备份文件的归档目录（FR-01）：
+    /// 依 <see cref="BackupJob.UseMonthlyFolders"/> 计算备份文件的归档目录：
     /// 月度子目录：<c>{LocalDir}/{Database}/{yyyy}/{MM}</c>；否则为 <c>{LocalDir}</c>。
     /// </summary>
     private static string BuildBackupDir(BackupJob job, DateTime timestamp)
@@ -129,7 +129,7 @@ public sealed class BackupManager : IBackupManager
             timestamp.ToString("MM"));
     }
 
-    /// <summary>依 FR-01 命名规则拼出备份文件绝对路径。</summary>
+    /// <summary>按命名规则拼出备份文件绝对路径。</summary>
     private static string BuildBackupFilePath(BackupJob job, BackupType type, DateTime timestamp)
     {
         var typeTag = type == BackupType.Differential ? "DIFF" : "FULL";
@@ -139,7 +139,7 @@ public sealed class BackupManager : IBackupManager
         return Path.Combine(BuildBackupDir(job, timestamp), fileName);
     }
 
-    /// <summary>构建备份失败告警事件（FR-15）。</summary>
+    /// <summary>构建备份失败告警事件。</summary>
     private static MonitoringEvent BuildBackupAlert(string jobName, string failureReason, DateTime occurredAt)
     {
         var payload = System.Text.Json.JsonSerializer.Serialize(new Dictionary<string, string>
@@ -212,7 +212,7 @@ public sealed class BackupManager : IBackupManager
     }
 
     /// <summary>
-    /// 压缩一份已生成的备份文件（FR-08 / FR-09 / FR-11）：将 <paramref name="backupFilePath"/>
+    /// 压缩一份已生成的备份文件：将 <paramref name="backupFilePath"/>
     /// 压缩为 <c>.bak.gz</c>。压缩失败返回 <see cref="CompressResult"/> 的 Failure 状态，不抛出。
     /// </summary>
     public CompressResult Compress(string backupFilePath)
@@ -220,7 +220,7 @@ public sealed class BackupManager : IBackupManager
 
     /// <summary>
     /// 删除本地备份目录（<see cref="RetentionPolicy.DirectoryPath"/>）中文件时间（创建时间与最后写入时间中较晚者，UTC）
-    /// 超过 <see cref="RetentionPolicy.RetentionDays"/> 天的过期文件（FR-13 本地保留策略）。
+    /// 超过 <see cref="RetentionPolicy.RetentionDays"/> 天的过期文件（本地保留策略）。
     /// 目录不存在时返回 0，单个文件删除失败被忽略（不阻塞其余清理），返回本次实际删除的文件数。
     /// </summary>
     public int PurgeExpiredLocalBackups(RetentionPolicy policy, DateTime now)
@@ -279,14 +279,14 @@ public sealed class BackupManager : IBackupManager
         return deleted;
     }
 
-    /// <summary>注入百度网盘上传适配器（FR-10）；装配完成后 bridge 调用 <see cref="UploadWithRetry"/> 即可上传。</summary>
+    /// <summary>注入百度网盘上传适配器；装配完成后调用 <see cref="UploadWithRetry"/> 即可上传。</summary>
     public void UseBaiduPanUploader(IBaiduPanUploader uploader)
     {
         _baiduPanUploader = uploader ?? throw new ArgumentNullException(nameof(uploader));
     }
 
     /// <summary>
-    /// 将压缩包上传至百度网盘（FR-10），委托已注入的 <see cref="IBaiduPanUploader"/> 执行。
+    /// 将压缩包上传至百度网盘，委托已注入的 <see cref="IBaiduPanUploader"/> 执行。
     /// 未装配上传器时返回 Failure 结果，不抛出。
     /// </summary>
     public UploadResult UploadWithRetry(string archivePath, int maxRetries, string? remoteSubDir = null)

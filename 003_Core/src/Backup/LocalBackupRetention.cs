@@ -5,12 +5,12 @@ namespace Core.Backup;
 
 /// <summary>
 /// 单个本地备份文件条目：记录文件路径与文件时间（UTC），
-/// 用于 FR-13「超过保留天数的文件」的过期判定。
+/// 用于「超过保留天数的文件」的过期判定。
 /// </summary>
 public sealed record BackupFileEntry(string Path, DateTime TimestampUtc);
 
 /// <summary>
-/// 本地备份保留期过期判定纯函数集合（FR-13 / REQ-8）：
+/// 本地备份保留期过期判定纯函数集合：
 /// 文件年龄严格大于保留天数即判定为过期需删除。
 /// 不触达文件系统与数据库，便于完全纯单元测试。
 /// </summary>
@@ -47,7 +47,7 @@ public static class LocalBackupRetention
 
     /// <summary>
     /// 将条目集合按保留期划分为「需删除的过期文件」与「需保留的文件」两组，
-    /// 分别满足 <c>回收+保留 = 全部</c> 且 <c>回收∩保留 = ∅</c>（REQ-8 GWT 分区不变量）。
+    /// 分别满足 <c>回收+保留 = 全部</c> 且 <c>回收∩保留 = ∅</c>（分区不变量）。
     /// </summary>
     public static (IReadOnlyList<BackupFileEntry> ToDelete, IReadOnlyList<BackupFileEntry> ToKeep) Partition(
         IEnumerable<BackupFileEntry> entries,

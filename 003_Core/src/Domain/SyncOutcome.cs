@@ -1,8 +1,6 @@
 namespace Core.Domain;
 
 /// <summary>
-/// root sync 的结果对象。
+/// 单个文件同步的结果。
 /// </summary>
-public sealed record SyncOutcome(SyncStatus Status, string? FailureReason)
-{
-}
+public sealed record SyncOutcome(SyncStatus Status, string? FailureReason);

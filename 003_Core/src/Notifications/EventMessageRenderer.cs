@@ -5,9 +5,9 @@ using Core.Domain;
 namespace Core.Notifications;
 
 /// <summary>
-/// 监控事件消息渲染器：把六种监控事件渲染为中文纯文本（spec「通知消息」）。
+/// 监控事件消息渲染器：把六种监控事件渲染为中文纯文本。
 /// <para>
-/// 消息为纯文本、不带加粗/颜色等富文本样式（企业微信文本消息规范）。
+/// 消息为纯文本、不带加粗/颜色等富文本样式（钉钉文本消息规范）。
 /// 发生时间统一格式化为 <c>yyyy-MM-dd HH:mm:ss</c>（与表头「xxx发生时间」一致）。
 /// payload 为 JSON 字符串，运行时反序列化为字典（监控事件各字段在六种类型间结构不齐）。
 /// </para>
@@ -53,7 +53,7 @@ public sealed class EventMessageRenderer : IEventMessageRenderer
     }
 
     // ------------------------------------------------------------------
-    // 各类型渲染（spec「通知消息」）
+    // 各类型渲染
     // ------------------------------------------------------------------
 
     private static string RenderMirrorAlert(IReadOnlyDictionary<string, string> payload, string time)
@@ -136,7 +136,7 @@ public sealed class EventMessageRenderer : IEventMessageRenderer
 
     /// <summary>
     /// RAID 阵列状态的中文名称；未识别的状态原样输出。
-    /// （企业微信文本消息不支持加粗等富文本，故不输出任何控制符。）
+    /// （钉钉文本消息不支持加粗等富文本，故不输出任何控制符。）
     /// </summary>
     private static string TranslateRaidState(string state) =>
         state switch

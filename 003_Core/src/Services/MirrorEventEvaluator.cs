@@ -1,9 +1,8 @@
-namespace Core.Services;
-
 using System.Text.Json;
+using Core.Abstractions;
+using Core.Domain;
 
-using global::Core.Abstractions;
-using global::Core.Domain;
+namespace Core.Services;
 
 /// <summary>
 /// 根据前后两次镜像状态观测生成 <see cref="MonitoringEvent"/>：异常状态或连接失败产生
