@@ -306,21 +306,21 @@ public sealed class FileSyncEngineService : BackgroundService
                 var now = DateTime.UtcNow;
                 // Iterating over a snapshot of the keys lets entries be removed inside the loop,
                 // and lets the watcher add entries concurrently.
-                foreach (var kv in _stabilizing.Keys.ToArray())
+                foreach (var relativePath in _stabilizing.Keys.ToArray())
                 {
                     stoppingToken.ThrowIfCancellationRequested();
-                    var fullPath = Path.Combine(sourceDir, kv);
+                    var fullPath = Path.Combine(sourceDir, relativePath);
                     var meta = TryReadMeta(sourceDir, fullPath);
                     if (meta is null)
                     {
                         // 源文件被删 / 移除：临时文件，丢弃，不同步
-                        _stabilizing.TryRemove(kv, out _);
+                        _stabilizing.TryRemove(relativePath, out _);
                         continue;
                     }
                     // 待定稳期间规则可能被修改，重新核验
                     if (_excluder.IsExcluded(meta.RelativePath))
                     {
-                        _stabilizing.TryRemove(kv, out _);
+                        _stabilizing.TryRemove(relativePath, out _);
                         continue;
                     }
                     if (IsSettled(meta.LastWriteUtc, now))
@@ -328,7 +328,7 @@ public sealed class FileSyncEngineService : BackgroundService
                         // The entry is removed before the write. If WriteAsync waits on a full
                         // queue, a new event for the same path can re-register it rather than
                         // being lost.
-                        _stabilizing.TryRemove(kv, out _);
+                        _stabilizing.TryRemove(relativePath, out _);
                         await writer.WriteAsync(meta, stoppingToken);
                     }
                 }
@@ -356,7 +356,7 @@ public sealed class FileSyncEngineService : BackgroundService
     }
 
     /// <summary>
-    /// 同步单个文件：犹疑检查 SQLite 快照，一致则直接跳过（防多次重复上传），仅变更才复制到共享目录并上传。
+    /// 同步单个文件：幂等检查 SQLite 快照，一致则直接跳过（防多次重复上传），仅变更才复制到共享目录并上传。
     /// 这样无论是<b>实时事件</b>还是<b>全量对账</b>触发，遗漏/重复的变更都会在此被识别并收敛。
     /// </summary>
     private void SyncOneFile(FileMeta file)
@@ -373,7 +373,7 @@ public sealed class FileSyncEngineService : BackgroundService
                             && existing.LastWriteUtc == file.LastWriteUtc;
             if (unchanged)
             {
-                return; // 犹疑检查：SQLite 中已记录且未变更，彻底跳过（不复制、不上传）
+                return; // 幂等检查：SQLite 中已记录且未变更，彻底跳过（不复制、不上传）
             }
 
             var outcome = _fileSyncEngine.SyncFile(file);
@@ -662,7 +662,7 @@ public sealed class FileSyncEngineService : BackgroundService
         foreach (var file in batch)
         {
             stoppingToken.ThrowIfCancellationRequested();
-            // 比对阶段：犹疑检查 SQLite 快照。已记录/未变更则跳过（防多次重复写）；
+            // 比对阶段：幂等检查 SQLite 快照。已记录/未变更则跳过（防多次重复写）；
             // 新增或有修改的文件直接复制到 Backup_Server（独立存储服务）。
             if (existingMap.TryGetValue(file.RelativePath, out var existing)
                 && existing.Status == SyncStatus.Synced
@@ -842,7 +842,7 @@ public sealed class FileSyncEngineService : BackgroundService
         }
     }
 
-    /// <summary>发布文件同步异常事件（文件路径 + 失败原因），供邮件提醒使用。</summary>
+    /// <summary>发布文件同步异常事件（文件路径 + 失败原因），交给事件发布（钉钉告警）。</summary>
     private void PublishFileSyncAlert(FileMeta file, string reason)
     {
         var payload = JsonSerializer.Serialize(new Dictionary<string, string>(StringComparer.Ordinal)
