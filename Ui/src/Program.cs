@@ -42,7 +42,7 @@ namespace Ui
             var localStore = Services.GetRequiredService<ILocalStore>();
             var serviceInstaller = Services.GetRequiredService<IServiceInstaller>();
 
-            // 第一次执行：没有认证描述文件 → 走向导（关键词 + 失败上限），不允许进主窗口
+            // 第一次执行：没有认证描述文件 → 走向导（口令 + 失败上限），不允许进主窗口
             if (!descriptorStore.Exists())
             {
                 return RunFirstTimeSetup(descriptorStore, createConfigManager, passwordHasher, localStore, serviceInstaller);

@@ -494,7 +494,7 @@ public partial class MainForm : Form
         }
         else
         {
-            // 通过 runas 提权执行时，环境变量不会跨到提权进程，必须把账户凭据临时落盘后传给 Service.exe 读取。
+            // 通过 runas 提权执行时，环境变量不会跨到提权进程，必须把账户凭据临时落盘后传给 DataBackupMonitor.exe 读取。
             var credPath = UiCompositionRoot.ResolveServiceInstallCredPath();
             var saved = false;
             try
