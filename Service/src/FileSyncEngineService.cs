@@ -237,7 +237,7 @@ public sealed class FileSyncEngineService : BackgroundService
                 {
                     throw;
                 }
-                catch (Exception ex) when (ex is not OperationCanceledException)
+                catch (Exception ex)
                 {
                     ServiceLog.Write(_localStore, _logger, LogLevel.Warning, Source, "失败重试循环本轮发生异常，将在下个间隔重试。", ex);
                 }
