@@ -153,7 +153,7 @@ namespace Ui
             // A stored interval of zero or less falls back to 6 hours. Other values are clamped to
             // 0.1–168 hours, because assigning an out-of-range value to NumericUpDown.Value
             // throws. For example, 30 seconds becomes 0.1 hours.
-            var hours = current.PollingIntervalSeconds > 0 ? (decimal)current.PollingIntervalSeconds / 3600m : 6m;
+            var hours = current.PollingIntervalSeconds > 0 ? current.PollingIntervalSeconds / 3600m : 6m;
             _intervalHoursNumeric.Value = Math.Min(Math.Max(hours, _intervalHoursNumeric.Minimum), _intervalHoursNumeric.Maximum);
 
             // Called explicitly because setting Checked to its existing value raises no
